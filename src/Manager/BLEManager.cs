@@ -144,6 +144,19 @@ namespace EasyConnectManager.Manager
             }
         }
 
+        public void StopScanResponseWatcher()
+        {
+            if (watcherForScanResponse != null && watcherForScanResponse.Status == BluetoothLEAdvertisementWatcherStatus.Started)
+            {
+                watcherForScanResponse.Stop();
+
+                watcherForScanResponse.Received -= Watcher_Received;
+                watcherForScanResponse.Stopped -= Watcher_Stopped;
+
+                watcherForScanResponse = null;
+            }
+        }
+
         public async void Stop()
         {
             // The in-process watcher is stopped only when unregistering the background task fails.

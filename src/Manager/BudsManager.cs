@@ -467,7 +467,7 @@ namespace EasyConnectManager.Manager
         {
             try
             {
-                if(e.EventName == BLEEventType.Connect)
+                if(e.EventName == BLEEventType.ShowConnnetRequestToast)
                 {
                     ShowConnectToast(e.DeviceName, e.DeviceCode, e.Index);
                 }
@@ -485,7 +485,7 @@ namespace EasyConnectManager.Manager
                 if (e != null)
                 {
                     #region Update BLE Connect Watcher
-                    if (e.EventName == BTEventType.Status)
+                    if (e.EventName == BTEventType.BleWatcherUpdateStatus)
                     {
                         if(bleDeviceManager != null)
                         {
