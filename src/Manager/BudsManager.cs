@@ -77,8 +77,8 @@ namespace EasyConnectManager.Manager
 
         /// <summary>
         /// The steps run in this order: crypto material, paths, managers with their handlers
-        /// attached, status flags, device lists, then watchers. Returns true only when either
-        /// device list reported a change; an exception or no change gives false.
+        /// attached, status flags, device lists, then watchers. Returns true once it has run
+        /// through, whether or not a device list changed; an exception gives false.
         /// </summary>
         public async Task<bool> WatCherInit()
         {
@@ -144,7 +144,6 @@ namespace EasyConnectManager.Manager
                     bleDeviceManager.Update();
                     BTDataList.Instance.SaveFile();
                     BLEDataList.Instance.SaveFile();
-                    ret = true;
                 }
 
                 RegisterFileWatcher();
@@ -159,6 +158,7 @@ namespace EasyConnectManager.Manager
                 // The folder watcher reports only later creates and changes, so an Account.info
                 // already present at startup is handled here.
                 CheckSALogin();
+                ret = true;
             }
             catch (System.Exception ex)
             {
