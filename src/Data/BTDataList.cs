@@ -64,9 +64,8 @@ namespace EasyConnectManager.Data
 
         #region BT Data
         /// <summary>
-        /// A new entry gets Index = current count, so the first is "0" and the third "2". After
-        /// removing "1" from "0","1","2", the next add gets "2" again. GetBTDeviceUsingIndex then
-        /// returns the earlier entry.
+        /// A new entry gets Index = one above the highest stored Index, so the first is "0" and,
+        /// after removing "1" from "0","1","2", the next add gets "3": no two entries share one.
         /// </summary>
         public void SetBTData(BTDevice data)
         {
@@ -75,7 +74,7 @@ namespace EasyConnectManager.Data
                 BTDevice temp = BTDevices.Find(x => x.MacAddress == data.MacAddress);
                 if (temp == null) // added
                 {
-                    data.Index = BTDevices.Count.ToString();
+                    data.Index = BTDevices.Select(x => int.TryParse(x.Index, out int index) ? index + 1 : 0).DefaultIfEmpty(0).Max().ToString();
                     BTDevices.Add(data);
                 }
                 else // update
