@@ -1,0 +1,4 @@
+using Xunit;
+
+// The data lists are singletons over fixed files in the data folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
