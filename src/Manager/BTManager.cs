@@ -258,11 +258,14 @@ namespace EasyConnectManager.Manager
         #region Radio
         private async Task FindRadio()
         {
-            BluetoothAdapter adapter = await BluetoothAdapter.GetDefaultAsync();
-            if (adapter != null && btRadio == null)
+            if (btRadio == null)
             {
-                btRadio = await adapter.GetRadioAsync();
-                btRadio.StateChanged += BtRadio_StateChanged;
+                BluetoothAdapter adapter = await BluetoothAdapter.GetDefaultAsync();
+                btRadio = adapter == null ? null : await adapter.GetRadioAsync();
+                if (btRadio != null)
+                {
+                    btRadio.StateChanged += BtRadio_StateChanged;
+                }
             }
 
             IsBTRadioState = btRadio != null && btRadio.State == RadioState.On;
@@ -383,8 +386,8 @@ namespace EasyConnectManager.Manager
             BTBattery result = new BTBattery(false);
             try
             {
-                BTDevice stored = BTDataList.Instance.GetBTDeviceUsingMac(Util.ConvertulongtoString(address));
                 connectingMac = Util.ConvertulongtoString(address);
+                BTDevice stored = BTDataList.Instance.GetBTDeviceUsingMac(connectingMac);
 
                 using (BluetoothDevice device = await BluetoothDevice.FromBluetoothAddressAsync(address))
                 {
