@@ -54,12 +54,16 @@ namespace EasyConnectManager.Data
         }
 
         /// <summary>
-        /// Clears and nulls the static list that every instance shares.
+        /// Clears and nulls the static list that every instance shares, but only for the Instance
+        /// object, so a second instance that is collected leaves the list alone.
         /// </summary>
         ~BTDataList()
         {
-            BTDevices.Clear();
-            BTDevices = null;
+            if (this == _instance)
+            {
+                BTDevices.Clear();
+                BTDevices = null;
+            }
         }
 
         #region BT Data

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using EasyConnectManager.Data;
 using EasyConnectManager.Utils;
 using Xunit;
@@ -58,6 +60,25 @@ namespace EasyConnectManager.Tests
             BTDataList.Instance.SetBTData(added);
 
             Assert.Same(added, BTDataList.Instance.GetBTDeviceUsingIndex(added.Index));
+        }
+
+        [Fact]
+        public void BTDataList_KeepsTheSharedList_WhenASecondInstanceIsCollected()
+        {
+            BTDataList.Instance.RemoveAll();
+            BTDataList.Instance.SetBTData(new BTDevice { MacAddress = "00:00:00:00:00:0A" });
+
+            CreateAndDropASecondBTDataList();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            Assert.Single(BTDataList.Instance.GetBTDeviceList());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CreateAndDropASecondBTDataList()
+        {
+            new BTDataList();
         }
 
         [Fact]
