@@ -115,7 +115,7 @@ namespace EasyConnectManager.Data
             }
 
             XElement settingsAppLogo = new XElement("image");
-            settingsAppLogo.Add(new XAttribute("placement", ToastImage.PlacementOption.AppLogoOverride));
+            settingsAppLogo.Add(new XAttribute("placement", FirstCharToLower(ToastImage.PlacementOption.AppLogoOverride.ToString())));
             settingsAppLogo.Add(new XAttribute("src", dataPath + imageName));
             binding.Add(settingsAppLogo);
 
