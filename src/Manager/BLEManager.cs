@@ -126,11 +126,12 @@ namespace EasyConnectManager.Manager
 
                 var bytePattern = new BluetoothLEAdvertisementBytePattern();
                 bytePattern.DataType = 0xFF; // Manufacturer specific data
-                // Matching starts at byte 1 of the manufacturer data, not byte 0.
+                // The section begins with the company ID (0x75, 0x00), so byte 1 is its high byte
+                // and the payload after it must begin with 0x42.
                 bytePattern.Offset = 1;
                 using (var writer = new DataWriter())
                 {
-                    writer.WriteBytes(new byte[] { 0x42, 0x00 });
+                    writer.WriteBytes(new byte[] { 0x00, 0x42 });
                     bytePattern.Data = writer.DetachBuffer();
                     watcherForScanResponse.AdvertisementFilter.BytePatterns.Add(bytePattern);
                 }
