@@ -15,10 +15,13 @@ namespace EasyConnectManager.Utils
         public const int DBT_DEVNODES_CHANGED = 0x0007;
         public const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
         private const int DBT_DEVTYP_DEVICEINTERFACE = 0x00000005;
+        private const int DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 0x00000004;
         public const int WM_DEVICE_CHANGED = 0x0219;
 
         /// <summary>
-        /// Only device interfaces of this class GUID pass the registration filter.
+        /// The Bluetooth setup class, not a device interface class, so no interface is registered
+        /// under it. Registration therefore asks for every interface class, and Windows then
+        /// ignores this GUID.
         /// </summary>
         private static readonly Guid GuidDevinterfaceBlueToothevice = new Guid("E0CBF06C-CD8B-4647-BB8A-263B43F0F974");
         /// <summary>
@@ -59,9 +62,11 @@ namespace EasyConnectManager.Utils
             devBroadcastDeviceInterface.Size = Marshal.SizeOf(devBroadcastDeviceInterface);
             IntPtr pDevBroadcastDeviceInterface = Marshal.AllocHGlobal(devBroadcastDeviceInterface.Size);
             Marshal.StructureToPtr(devBroadcastDeviceInterface, pDevBroadcastDeviceInterface, true);
-            // Flags 0 means the recipient is a window handle, so events arrive as WM_DEVICECHANGE
-            // on that window; zero is returned on failure.
-            notification = RegisterDeviceNotification(windowHandle, pDevBroadcastDeviceInterface, 0);
+            // The recipient is a window handle (DEVICE_NOTIFY_WINDOW_HANDLE is 0), so events
+            // arrive as WM_DEVICECHANGE on that window; zero is returned on failure. Windows copies
+            // the filter, so the buffer is freed right after.
+            notification = RegisterDeviceNotification(windowHandle, pDevBroadcastDeviceInterface, DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
+            Marshal.FreeHGlobal(pDevBroadcastDeviceInterface);
         }
 
         public static void UnregisterDeviceNotificationProc()
