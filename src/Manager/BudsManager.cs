@@ -1040,7 +1040,7 @@ namespace EasyConnectManager.Manager
                     //get image from resource
                     if (string.IsNullOrEmpty(imagePath))
                     {
-                        imagePath = "pack://application:,,,/Assets/Buds/" + deviceCode.ToUpper() + "_Connect.png";
+                        imagePath = "pack://application:,,,/Assets/Buds/" + deviceCode?.ToUpper() + "_Connect.png";
                         if (Util.IsExistResourceImageFile(imagePath) == false)
                         {
                             string buds = deviceName.Replace(" ", "").ToUpper();
