@@ -9,7 +9,7 @@ namespace EasyConnectManager.Utils
 {
   class QuavilorSystemSupportLib
   {
-    [DllImport("kernel32")]
+    [DllImport("kernel32", SetLastError = true)]
     public static extern IntPtr LoadLibrary(string fileName);
     [DllImport("kernel32")]
     public static extern int GetLastError();
@@ -82,7 +82,7 @@ namespace EasyConnectManager.Utils
       else
       {
 
-        int nErrorcode = GetLastError();
+        int nErrorcode = Marshal.GetLastWin32Error();
         Logger.Get().Debug(string.Format("LoadLibrary fail = {0}", nErrorcode));
       }
     }
