@@ -99,14 +99,16 @@ namespace EasyConnectManager.Manager
                 // The advertisement must carry manufacturer data with this company ID and begin
                 // with these exact bytes at offset 0.
                 wearableWatcher.AdvertisementFilter.BytePatterns.Add(bytePattern);
-            }
 
-            // Handlers are attached and the watcher is started only when it is not already
-            // running.
-            if (wearableWatcher.Status != BluetoothLEAdvertisementWatcherStatus.Started)
-            {
+                // Handlers are attached once per watcher, so a watcher the system stopped and
+                // that is started again does not deliver each advertisement twice.
                 wearableWatcher.Received += Watcher_Received;
                 wearableWatcher.Stopped += Watcher_Stopped;
+            }
+
+            // The watcher is started only when it is not already running.
+            if (wearableWatcher.Status != BluetoothLEAdvertisementWatcherStatus.Started)
+            {
                 wearableWatcher.Start();
             }
         }
@@ -135,12 +137,13 @@ namespace EasyConnectManager.Manager
                     bytePattern.Data = writer.DetachBuffer();
                     watcherForScanResponse.AdvertisementFilter.BytePatterns.Add(bytePattern);
                 }
+
+                watcherForScanResponse.Received += Watcher_Received;
+                watcherForScanResponse.Stopped += Watcher_Stopped;
             }
 
             if (watcherForScanResponse.Status != BluetoothLEAdvertisementWatcherStatus.Started)
             {
-                watcherForScanResponse.Received += Watcher_Received;
-                watcherForScanResponse.Stopped += Watcher_Stopped;
                 watcherForScanResponse.Start();
             }
         }
