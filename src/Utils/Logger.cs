@@ -34,15 +34,11 @@ namespace EasyConnectManager.Utils
             if (!string.IsNullOrEmpty(debug))
             {
                 int level = 0;
-                // A Debug value that is present but not an integer adds no rule, so nothing is
-                // written to the file.
-                if (int.TryParse(debug, out level))
-                {
-                    if (level > 0)
-                        config.AddRule(LogLevel.Debug, LogLevel.Fatal, fileTarget);
-                    else
-                        config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget);
-                }
+                // A Debug value that is present but not an integer counts as 0 and keeps Info.
+                if (int.TryParse(debug, out level) && level > 0)
+                    config.AddRule(LogLevel.Debug, LogLevel.Fatal, fileTarget);
+                else
+                    config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget);
             }
             else
             {
