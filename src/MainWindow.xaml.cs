@@ -66,7 +66,7 @@ namespace EasyConnectManager
                 Hide();
 
                 // The watcher starts only when initialization reports success.
-                if (await BudsManager.Instance.WatCherInit())
+                if (await BudsManager.Instance.WatcherInit())
                     BudsManager.Instance.WatcherStart(true);
             }
             catch (Exception ex)
@@ -139,7 +139,7 @@ namespace EasyConnectManager
                 else if (msg == Defines.WM_FORCE_BLE_WATCHER_START)
                 {
                     Logger.Get().Debug("WM_FORCE_BLE_WATCHER_START");
-                    BudsManager.Instance.WatcherForceBLEWaterStart();
+                    BudsManager.Instance.WatcherForceBLEWatcherStart();
                 }
             }
             catch (Exception ex)

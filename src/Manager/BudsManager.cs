@@ -50,12 +50,12 @@ namespace EasyConnectManager.Manager
         }
 
         /// <summary>
-        /// These paths stay empty until WatCherInit runs.
+        /// These paths stay empty until WatcherInit runs.
         /// </summary>
         private string DBFileFolderPath = string.Empty;
 
         private string DBFileTempFilePath = string.Empty;
-        private string DBFilePubilsherFolderPath = string.Empty;
+        private string DBFilePublisherFolderPath = string.Empty;
         private string DBFileSignStatusFilePath = string.Empty;
         private string DBFileSyncStatusFilePath = string.Empty;
         private string DBFileOnBoardingStatusFilePath = string.Empty;
@@ -80,7 +80,7 @@ namespace EasyConnectManager.Manager
         /// attached, status flags, device lists, then watchers. Returns true once it has run
         /// through, whether or not a device list changed; an exception gives false.
         /// </summary>
-        public async Task<bool> WatCherInit()
+        public async Task<bool> WatcherInit()
         {
             bool ret = false;
             try
@@ -92,7 +92,7 @@ namespace EasyConnectManager.Manager
 
                 DBFileFolderPath = Util.GetTempFolderPath();
                 DBFileTempFilePath = Util.GetTempFilePath();
-                DBFilePubilsherFolderPath = Util.GetPublisherTempFolderPath();
+                DBFilePublisherFolderPath = Util.GetPublisherTempFolderPath();
 
                 #region DeviceManager Initialize
                 btDeviceManager = new BTManager();
@@ -213,14 +213,14 @@ namespace EasyConnectManager.Manager
             }
         }
 
-        public void WatcherForceBLEWaterStart()
+        public void WatcherForceBLEWatcherStart()
         {
             try
             {
                 if (BTDataList.Instance.CurrentDataCount() == 0)
                     return;
 
-                Logger.Get().Debug("WatcherForceBLEWaterStart");
+                Logger.Get().Debug("WatcherForceBLEWatcherStart");
                 // This path stops first and then starts with true, and it does not check the radio
                 // state as WatcherStart does.
                 bleDeviceManager.Stop();
@@ -288,13 +288,13 @@ namespace EasyConnectManager.Manager
                             {
                                 Logger.Get().Debug("Reload");
 
-                                bool changedPariedDevice = await btDeviceManager.GetPairedBudsDeviceList(false);
+                                bool changedPairedDevice = await btDeviceManager.GetPairedBudsDeviceList(false);
 
                                 bool changedSCloud = await btDeviceManager.GetSCloudBudsDeviceList(DBFileTempFilePath);
 
                                 // The watchers are stopped while the lists are rewritten.
                                 // WatcherStart(true) then restarts the BT manager as well as BLE.
-                                if (changedPariedDevice || changedSCloud)
+                                if (changedPairedDevice || changedSCloud)
                                 {
                                     WatcherStop();
                                     bleDeviceManager.Update();
@@ -748,15 +748,15 @@ namespace EasyConnectManager.Manager
             }
             else
             {
-                if (!Directory.Exists(DBFilePubilsherFolderPath))
+                if (!Directory.Exists(DBFilePublisherFolderPath))
                 {
-                    Logger.Get().Debug("DBFilePubilsherFolderPath NOT exist");
+                    Logger.Get().Debug("DBFilePublisherFolderPath NOT exist");
                 }
                 else
                 {
                     folderWatcher = new FileSystemWatcher();
 
-                    folderWatcher.Path = DBFilePubilsherFolderPath;
+                    folderWatcher.Path = DBFilePublisherFolderPath;
                     // Subdirectories are included, so e.Name can hold a relative path. The
                     // handlers therefore match with Contains.
                     folderWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
@@ -950,7 +950,7 @@ namespace EasyConnectManager.Manager
         }
 
         /// <summary>
-        /// btDeviceManager must first be created by WatCherInit.
+        /// btDeviceManager must first be created by WatcherInit.
         /// </summary>
         public Task<bool> CheckList()
         {
@@ -1261,7 +1261,7 @@ namespace EasyConnectManager.Manager
         private void CheckSALogin()
         {
 
-            string filePath = DBFilePubilsherFolderPath + "\\QuavilorSettings\\Account.info";
+            string filePath = DBFilePublisherFolderPath + "\\QuavilorSettings\\Account.info";
             RequestProfileInfoRetry(filePath);
         }
     }
