@@ -792,7 +792,7 @@ namespace EasyConnectManager.Manager
             {
                 IsInstallUWPApp = false;
                 DeRegisterFileWatcher();
-                Util.Write("ModuleEasyConnect", "SCloud", "0", Util.GetDataPath() + "SettingsUWA.ini");
+                Util.Write("ModuleEasyConnect", "SCloud", "0", Util.GetDataPath() + Defines.DATA_FILE_NAME);
                 Reload(500);
             }
         }
@@ -932,7 +932,7 @@ namespace EasyConnectManager.Manager
                         ValueSet command = new ValueSet();
                         command.Add("SyncOnOff", IsSyncOnOff);
 
-                        AppServiceResponse response = await connection.SendMessageAsync(command);
+                        await connection.SendMessageAsync(command);
                     }
                 }
             }
@@ -1190,7 +1190,7 @@ namespace EasyConnectManager.Manager
                                     {
                                         Logger.Get().Debug("Retry Profile Update");
                                         Thread.Sleep(3000);
-                                        var retry = RequestProfileInfo().Result;
+                                        RequestProfileInfo().Wait();
                                     }
 
                                     // The mutex is released only on the path where this thread
