@@ -181,9 +181,7 @@ namespace EasyConnectManager.Manager
             StopScanResponseWatcher();
         }
 
-        private 
-
- void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
+        private void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
         {
             try
             {
@@ -226,13 +224,11 @@ namespace EasyConnectManager.Manager
                         var btList = BLEDataList.Instance.GetBLEDeviceList();
                         // Colons are removed to match the stored BLEMacAddress form.
                         var bleMAC = Util.ConvertulongtoString(args.BluetoothAddress).Replace(":", "");
-
-                        bleMAC = bleMAC.Replace(":", "");
                         // Byte 10 is compared against the stored value. A connect prompt is raised
                         // only when this value changes.
                         string SequenceNumber = manufacturerDataString.Substring(20, 2);
                         BLEDevice bleDevice = btList.Find(x => x.BLEMacAddress == bleMAC);
-                        EasyConnectManager.Utils.Logger.Get().Debug($"Start 42 : 0x{manufacturerData.CompanyId.ToString("X")}: {bleMAC} {manufacturerDataString} {args.AdvertisementType} {args.Advertisement.LocalName}");
+                        Logger.Get().Debug($"Start 42 : 0x{manufacturerData.CompanyId.ToString("X")}: {bleMAC} {manufacturerDataString} {args.AdvertisementType} {args.Advertisement.LocalName}");
 
                         if (bleDevice != null)
                         {
@@ -272,20 +268,20 @@ namespace EasyConnectManager.Manager
 
                         if (bleDevice != null && bleDevice.Status != Defines.BT_STATUS_CONNECTED)
                         {
-                            EasyConnectManager.Utils.Logger.Get().Debug("BT is disconnected");
+                            Logger.Get().Debug("BT is disconnected");
                             if (bleDevice.SequenceNumber.Equals(SequenceNumber) == false)
                             {
                                 bleDevice.SequenceNumber = SequenceNumber;
-                                EasyConnectManager.Utils.Logger.Get().Debug($"Set SequnceNumber {SequenceNumber}");
+                                Logger.Get().Debug($"Set SequnceNumber {SequenceNumber}");
                                 // If both top bits of byte 9 are set, the new sequence number is
                                 // taken, but no prompt is raised and nothing is saved.
                                 if ((data[9] & 0xC0) == 0xC0)
                                 {
-                                    EasyConnectManager.Utils.Logger.Get().Debug("Fully Connected");
+                                    Logger.Get().Debug("Fully Connected");
                                     return;
                                 }
 
-                                EasyConnectManager.Utils.Logger.Get().Debug("Create Connect Toast - " + bleDevice.DeviceName);
+                                Logger.Get().Debug("Create Connect Toast - " + bleDevice.DeviceName);
 
 
                                 OnBLEDeviceInfoUpdateHandler(new BLEManagerEventArgs
@@ -305,7 +301,7 @@ namespace EasyConnectManager.Manager
                             }
                             else
                             {
-                                EasyConnectManager.Utils.Logger.Get().Debug($"SequnceNumber - same {bleDevice.SequenceNumber}");
+                                Logger.Get().Debug($"SequnceNumber - same {bleDevice.SequenceNumber}");
                             }
                         }
                         else if(bleDevice != null && bleDevice.Status == Defines.BT_STATUS_CONNECTED)
@@ -315,7 +311,7 @@ namespace EasyConnectManager.Manager
                             // the last one seen prompts.
                             if (string.IsNullOrEmpty(bleDevice.SequenceNumber) || !bleDevice.SequenceNumber.Equals(SequenceNumber)) 
                             {
-                                EasyConnectManager.Utils.Logger.Get().Debug("SequnceNumber - Not same");
+                                Logger.Get().Debug("SequnceNumber - Not same");
                                 bleDevice.SequenceNumber = SequenceNumber;
                                 BLEDataList.Instance.SetBLEData(bleDevice, false);
                             }
@@ -343,12 +339,12 @@ namespace EasyConnectManager.Manager
                         // first classic byte.
                         for (int i = 0; i < 6; i++)
                         {
-                            int BLEMac = int.Parse(manufacturerDataString.Substring(12 - (i * 2), 2), NumberStyles.HexNumber) ^
+                            int classicByte = int.Parse(manufacturerDataString.Substring(12 - (i * 2), 2), NumberStyles.HexNumber) ^
                                            int.Parse(bleMAC.Substring(i * 2, 2), NumberStyles.HexNumber);
 
                             // Uppercase, colon-separated form. MacAddress is matched in this form,
                             // while BLEMacAddress is kept without colons.
-                            ClassicMAC += BLEMac.ToString("X2") + (i < 5 ? ":" : "");
+                            ClassicMAC += classicByte.ToString("X2") + (i < 5 ? ":" : "");
                         }
 
                         Logger.Get().Debug($"ScanResponse : 0x{manufacturerData.CompanyId.ToString("X")}: ,BLE MAC : {bleMAC} ,manufacturerDataString : {manufacturerDataString} ,DeviceName : {((data[11] == 0x01) ? "Galaxy " + args.Advertisement.LocalName : args.Advertisement.LocalName)} ,BT MAC : {ClassicMAC}");
