@@ -119,7 +119,7 @@ namespace EasyConnectManager.Data
             }
             catch (Exception e)
             {
-                EasyConnectManager.Utils.Logger.Get().Error(e.Message);
+                Logger.Get().Error(e.Message);
             }
         }
 
@@ -141,7 +141,7 @@ namespace EasyConnectManager.Data
             }
             catch (Exception e)
             {
-                EasyConnectManager.Utils.Logger.Get().Error(e.Message);
+                Logger.Get().Error(e.Message);
             }
             return code;
         }
@@ -314,7 +314,7 @@ namespace EasyConnectManager.Data
             }
             catch (Exception e)
             {
-                EasyConnectManager.Utils.Logger.Get().Error("ex = " + e.Message);
+                Logger.Get().Error("ex = " + e.Message);
             }
         }
 
