@@ -23,7 +23,7 @@ namespace EasyConnectManager.Utils
         /// under it. Registration therefore asks for every interface class, and Windows then
         /// ignores this GUID.
         /// </summary>
-        private static readonly Guid GuidDevinterfaceBlueToothevice = new Guid("E0CBF06C-CD8B-4647-BB8A-263B43F0F974");
+        private static readonly Guid GuidDevClassBluetooth = new Guid("E0CBF06C-CD8B-4647-BB8A-263B43F0F974");
         /// <summary>
         /// Holds only the most recent registration; registering twice overwrites it, so only the
         /// last one can be unregistered.
@@ -53,7 +53,7 @@ namespace EasyConnectManager.Utils
             {
                 DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
                 Reserved = 0,
-                ClassGuid = GuidDevinterfaceBlueToothevice,
+                ClassGuid = GuidDevClassBluetooth,
                 Name = 0
             };
 
