@@ -89,21 +89,21 @@ namespace EasyConnectManager.Utils
             bool firstResult = false;
             try
             {
-                IntPtr hFound = IntPtr.Zero;
+                IntPtr hRadio = IntPtr.Zero;
                 int ioctrlcode = 0x41000C;
                 BLUETOOTH_FIND_RADIO_PARAMS radioParam = new BLUETOOTH_FIND_RADIO_PARAMS();
                 radioParam.dwSize = Marshal.SizeOf(typeof(BLUETOOTH_FIND_RADIO_PARAMS));
-                // The return value is the search handle, and hFound receives the first radio; when
-                // no radio is found hFound stays zero, the loop is skipped and false is returned.
-                var hRadio = NativeAPI.BluetoothFindFirstRadio(ref radioParam, ref hFound);
+                // The return value is the search handle, and hRadio receives the first radio; when
+                // no radio is found hRadio stays zero, the loop is skipped and false is returned.
+                var hFind = NativeAPI.BluetoothFindFirstRadio(ref radioParam, ref hRadio);
                 int bytesReturned = 0;
 
                 // Each radio is tried in turn until one accepts the request; the loop stops at the
                 // first success.
-                while (!firstResult && hFound != IntPtr.Zero)
+                while (!firstResult && hRadio != IntPtr.Zero)
                 {
                     firstResult = NativeAPI.DeviceIoControl(
-                        hFound,
+                        hRadio,
                         ioctrlcode,
                             ref addr,
                             8,
@@ -113,19 +113,19 @@ namespace EasyConnectManager.Utils
 
                     // Each radio handle is closed right after its attempt, whether or not it
                     // succeeded.
-                    CloseHandle(hFound);
+                    CloseHandle(hRadio);
 
                     if (!firstResult)
                     {
-                        // When enumeration ends, hFound is cleared so the loop exits with the last
+                        // When enumeration ends, hRadio is cleared so the loop exits with the last
                         // result, false.
-                        if (!BluetoothFindNextRadio(hRadio, ref hFound))
-                            hFound = IntPtr.Zero;
+                        if (!BluetoothFindNextRadio(hFind, ref hRadio))
+                            hRadio = IntPtr.Zero;
                     }
                 }
 
                 // The search handle is closed on both the success and the failure path.
-                BluetoothFindRadioClose(hRadio);
+                BluetoothFindRadioClose(hFind);
 
                 Logger.Get().Debug($"DisconnectBTNative - result = {firstResult}");
             }
