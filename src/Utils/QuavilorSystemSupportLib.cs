@@ -15,7 +15,7 @@ namespace EasyConnectManager.Utils
     public static extern int GetLastError();
 
     [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
-    static extern IntPtr GetProcAddress(IntPtr hwnd, string procedureName);
+    static extern IntPtr GetProcAddress(IntPtr hModule, string procedureName);
 
     [DllImport("kernel32.dll")]
     static extern bool FreeLibrary(IntPtr hModule);
@@ -24,7 +24,7 @@ namespace EasyConnectManager.Utils
     /// Native exports use cdecl and take UTF-16 strings.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    delegate IntPtr FnModuleCustom([MarshalAs(UnmanagedType.LPWStr)] string str1, [MarshalAs(UnmanagedType.LPWStr)] string str2, [MarshalAs(UnmanagedType.LPWStr)] string builder);
+    delegate IntPtr FnModuleCustom([MarshalAs(UnmanagedType.LPWStr)] string module, [MarshalAs(UnmanagedType.LPWStr)] string key, [MarshalAs(UnmanagedType.LPWStr)] string val);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate void FnSetEngineIPCMode();
     FnModuleCustom _fnModuleCustom;
